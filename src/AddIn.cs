@@ -5,15 +5,11 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xarial.XCad;
 using Xarial.XCad.Base.Attributes;
-using Xarial.XCad.Commands;
-using Xarial.XCad.Commands.Attributes;
 using Xarial.XCad.SolidWorks;
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using System.Net.Http;
 using Newtonsoft.Json;
-using Xarial.XCad.Data;
-using Xarial.XCad.Data.Enums;
 
 namespace Cad2OdooAddIn
 {

@@ -4,8 +4,6 @@ using SolidWorks.Interop.swconst;
 using Xarial.XCad;
 using Xarial.XCad.Base.Attributes;
 using Xarial.XCad.SolidWorks;
-using Xarial.XCad.Data;
-using Xarial.XCad.Data.Enums;
 
 namespace Cad2OdooAddIn
 {

@@ -501,6 +501,33 @@ namespace Cad2OdooAddIn
             return null;
         }
         /// <summary>
+        /// Guarda una copia del plano con el formato que indica la extensión de path y la devuelve
+        /// en Base64; null si no se generó el fichero o está vacío.
+        /// </summary>
+        private static string SaveAsThenReadBase64(IModelDoc2 drw, string path, string label,
+            string partNumber, ref int err, ref int warn, ref int opts)
+        {
+            try
+            {
+                bool ok = drw.Extension.SaveAs(path,
+                    (int)swSaveAsVersion_e.swSaveAsCurrentVersion, opts, null, ref err, ref warn);
+                LogDiagnostic($"{label}[{partNumber}]: SaveAs devolvió {ok} (errores={err}, avisos={warn}); " +
+                              $"fichero existe: {File.Exists(path)}");
+                if (File.Exists(path) && new FileInfo(path).Length > 0)
+                {
+                    byte[] bytes = File.ReadAllBytes(path);
+                    LogDiagnostic($"{label}[{partNumber}]: exportado correctamente ({bytes.Length} bytes).");
+                    return Convert.ToBase64String(bytes);
+                }
+                LogDiagnostic($"{label}[{partNumber}]: no se generó ningún fichero {label}.");
+            }
+            catch (Exception e)
+            {
+                LogDiagnostic($"{label}[{partNumber}]: error: {e.Message}");
+            }
+            return null;
+        }
+        /// <summary>
         /// Lee una propiedad personalizada del modelo: primero la de la
         /// configuración indicada, luego la del documento y, como último
         /// recurso, CustomInfo2 por enlace dinámico.

@@ -1,7 +1,6 @@
 using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using Xarial.XCad.SolidWorks;
-using Xarial.XCad.Commands;
 using Xarial.XCad.Documents;
 using Xarial.XCad.Base.Attributes;
 using Xarial.XCad.Base.Enums;
@@ -57,7 +56,7 @@ namespace Cad2OdooAddIn
                 // Pumping messages keeps the host window responsive while it waits. It also means
                 // other UI events, including a second command, can run inside this loop before the
                 // task finishes.
-                Application.DoEvents();
+                System.Windows.Forms.Application.DoEvents();
                 System.Threading.Thread.Sleep(25);
 
                 // The timeout only stops the wait. The task itself keeps running in the
@@ -290,16 +289,6 @@ namespace Cad2OdooAddIn
             }
         }
 
-        // Runtime cache of configured CAD properties loaded from license validation
-        private static readonly object _propsLock = new object();
-        /// <summary>
-        /// These fields are replaced as a whole under _propsLock and never changed in place. A
-        /// reader that copies the reference under the lock gets a consistent snapshot.
-        /// </summary>
-        private static List<string> _tenantCadProperties = new List<string>();
-        private static Dictionary<string, List<string>> _tenantCadPropertiesOptions = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-        private static Dictionary<string, string> _tenantCadPropertyTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
         private static Dictionary<string, string> GetAllModelCustomProperties(object rawModelDoc, string configName = "")
         {
             // Property names are compared without regard to case, so "Material" and "MATERIAL"
@@ -444,78 +433,6 @@ namespace Cad2OdooAddIn
             return baseName;
         }
 
-        private static void SaveConfiguredCadProperties(List<string> props)
-        {
-            try
-            {
-                lock (_propsLock)
-                {
-                    // The caller's list is stored by reference, without a copy.
-                    _tenantCadProperties = props;
-                }
-
-                // The registry write happens after the cache update, so if it fails the in-memory
-                // value still changes and the exception is swallowed.
-                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegPath))
-                {
-                    if (key != null)
-                    {
-                        // The values are joined with ';', so a property name that itself contains
-                        // ';' would split into several names when read back.
-                        string joined = string.Join(";", props);
-                        key.SetValue(RegCadProps, joined, Microsoft.Win32.RegistryValueKind.String);
-                    }
-                }
-            }
-            catch { }
-        }
-
-        private static void SaveConfiguredCadPropertiesOptions(Dictionary<string, List<string>> options)
-        {
-            try
-            {
-                lock (_propsLock)
-                {
-                    // The dictionary is kept as received. Its key comparison depends on how it was
-                    // created, unlike the types cache, which is rebuilt to ignore case.
-                    _tenantCadPropertiesOptions = options;
-                }
-
-                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegPath))
-                {
-                    if (key != null)
-                    {
-                        string json = JsonConvert.SerializeObject(options);
-                        key.SetValue(RegCadPropsOptions, json, Microsoft.Win32.RegistryValueKind.String);
-                    }
-                }
-            }
-            catch { }
-        }
-
-        private static void SaveConfiguredCadPropertyTypes(Dictionary<string, string> types)
-        {
-            try
-            {
-                lock (_propsLock)
-                {
-                    // A new dictionary is built here so that lookups ignore case whatever comparer
-                    // the deserialized input used. A null input becomes an empty dictionary.
-                    _tenantCadPropertyTypes = new Dictionary<string, string>(types ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
-                }
-
-                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegPath))
-                {
-                    if (key != null)
-                    {
-                        string json = JsonConvert.SerializeObject(types ?? new Dictionary<string, string>());
-                        key.SetValue(RegCadPropTypes, json, Microsoft.Win32.RegistryValueKind.String);
-                    }
-                }
-            }
-            catch { }
-        }
-
         // ═══════════════════════════════════════════════════════════════════
         // STEP FILE CACHE
         // ═══════════════════════════════════════════════════════════════════
@@ -527,12 +444,6 @@ namespace Cad2OdooAddIn
         /// </summary>
         private static readonly Dictionary<string, List<DrawingExport>> _drawingCache =
             new Dictionary<string, List<DrawingExport>>(StringComparer.OrdinalIgnoreCase);
-
-        // Obsolete toolbar tab names.
-        private static readonly string[] ObsoleteTabNames = new[]
-        {
-            "Sincronizar BOM a Odoo"
-        };
 
         private static readonly List<string> _dxfFailures = new List<string>();
 

@@ -12,6 +12,26 @@ using Newtonsoft.Json;
 
 namespace Cad2OdooAddIn {
     public partial class OdooSyncAddIn : SwAddInEx {
+        /// <summary>
+        /// Walks the active assembly from its active configuration into one payload; each run starts
+        /// with empty export caches. A document that is not an assembly gives null.
+        /// </summary>
+        private static BomPayload? ExtractBomFromActiveSolidWorks(ISldWorks swApp, IModelDoc2 swModel, Action<string>? progress) {
+            _dxfFailures.Clear();
+            _dxfCache.Clear();
+            _stepCache.Clear();
+            _drawingCache.Clear();
+            _drawingIndex.Clear();
+            if ((int)GetDocumentType(swModel) != (int)swDocumentTypes_e.swDocASSEMBLY) return null;
+
+            string configName = (swModel.GetActiveConfiguration() as IConfiguration)?.Name ?? string.Empty;
+            string fileName = System.IO.Path.GetFileNameWithoutExtension(GetSafePath(swModel));
+            if (string.IsNullOrWhiteSpace(fileName)) fileName = GetSafeTitle(swModel);
+            var partCache = new Dictionary<string, (bool IsSheetMetal, string? DxfBase64, string? DxfFilename, Dictionary<string, string>? CustomProps, string? StepBase64, List<DrawingExport>? Drawings)>(StringComparer.OrdinalIgnoreCase);
+            return ExtractAssemblyTree(null, swModel, configName, fileName, null, null, swApp,
+                new HashSet<string>(StringComparer.OrdinalIgnoreCase), partCache, progress, isRoot: true);
+        }
+
         private static BomPayload ExtractAssemblyTree(
             dynamic comp, 
             dynamic swModel, 

@@ -24,7 +24,7 @@ namespace Cad2OdooAddIn
     [Guid("A1B2C3D4-E5F6-4718-98A7-B8C9D0E1F2A3")]
     [Title("CAD2Odoo Sync")]
     [Description("Sincronizador de estructuras BOM y piezas entre SolidWorks y Odoo ERP")]
-    [Icon(typeof(AddInResources), nameof(AddInResources.dalnenor_main))]
+    [Icon(typeof(AddInResources), nameof(AddInResources.sc8_main))]
     public partial class OdooSyncAddIn : SwAddInEx
     {
         private const int swDocPART = 1;
@@ -65,7 +65,8 @@ namespace Cad2OdooAddIn
             "DALNENOR ERP Sync",
             "Sincronizador ERP",
             "OdooSync",
-            "DALNENOR"
+            "DALNENOR",
+            "Sincronizar BOM a Odoo"
         };
 
         private static string ProtectApiKey(string plain)
