@@ -40,3 +40,55 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// The stand-in host with the add-in connected, as the start joins them; optionally the
+    /// backend stand-in on a free port with the shipped rules, its URL and a key stored.
+    /// </summary>
+    public sealed class Session : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public readonly CadHost.HostApplication App = new CadHost.HostApplication();
+        public readonly string BomFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        public string Url;
+        private Backend.BackendServer _backend;
+
+        public Session(Dictionary<string, string> settings = null, bool backend = false, string open = null)
+        {
+            settings = settings ?? new Dictionary<string, string>();
+            if (backend)
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                _backend = new Backend.BackendServer(port, System.IO.Path.Combine(Root, "stubs", "backend", "rules.json"), BomFolder);
+                _backend.Start();
+                Url = $"http://127.0.0.1:{port}/api/v1/sync-bom";
+                settings["BackendUrl"] = Url;
+            }
+            AddIn.Reset(settings);
+            if (open != null) Open(open);
+            ((SwAddInEx)Activator.CreateInstance(AddIn.Type)).ConnectToSW(App, 1);
+        }
+
+        public CadHost.HostModel Open(string file)
+        {
+            int err = 0, warn = 0;
+            return (CadHost.HostModel)App.OpenDoc6(System.IO.Path.Combine(Root, "example", "models", file), 0, 0, "", ref err, ref warn);
+        }
+
+        public CadHost.HostModel Model(string file) => App.Load(System.IO.Path.Combine(Root, "example", "models", file));
+
+        public void Dispose() => _backend?.Stop();
+
+        private static string FindRoot()
+        {
+            var dir = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "AddIn.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+    }
+}
