@@ -230,7 +230,8 @@ namespace Cad2OdooAddIn
                     {
                         // Escalado a la densidad de pantalla (DPI): las medidas se derivan del DPI real
                         // del formulario y el tamaño de cliente se calcula en consecuencia.
-                        float dpiScale = Math.Max(1f, propForm.DeviceDpi / 96f);
+                        float dpiScale;
+                        using (Graphics dpiGraphics = propForm.CreateGraphics()) dpiScale = Math.Max(1f, dpiGraphics.DpiX / 96f);
                         // All pixel sizes pass through S. At 144 DPI the scale is 1.5, so S(640) =
                         // 960. Max(1, …) means screens below 96 DPI never shrink the layout.
                         Func<int, int> S = (int v) => (int)Math.Round(v * dpiScale);
