@@ -347,7 +347,7 @@ namespace CadHost
             foreach (var c in Components)
             {
                 all.Add(c);
-                if (!toplevelOnly) all.AddRange(c.GetChildren() as object[]);
+                if (!toplevelOnly && c.GetModelDoc2() is HostAssembly sub) all.AddRange((object[])sub.GetComponents(false));
             }
             return all.ToArray();
         }
@@ -361,7 +361,7 @@ namespace CadHost
 
         public HostDrawing(HostApplication app, string path, ModelFile data) : base(app, path, data)
         {
-            string folder = Path.GetDirectoryName(path) ?? string.Empty;
+            string folder = string.IsNullOrEmpty(path) ? string.Empty : Path.GetDirectoryName(path);
             References = data.References.Select(r => Path.GetFullPath(Path.Combine(folder, r))).ToList();
         }
 

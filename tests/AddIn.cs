@@ -18,6 +18,18 @@ namespace Tests
     {
         private const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance;
         public static readonly Type Type = Assembly.Load("OdooSyncAddIn").GetTypes().Single(t => typeof(SwAddInEx).IsAssignableFrom(t));
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern void _exit(int status);
+
+        /// <summary>
+        /// Mono 6.8 may abort while it stops the runtime's threads after the run; the results are
+        /// already written then, so the process ends at once with the runner's exit code.
+        /// </summary>
+        static AddIn()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { Console.Out.Flush(); _exit(Environment.ExitCode); };
+        }
+
         public static string SubKey => (string)Type.GetField("RegistrySubKey", Any).GetValue(null);
 
         public static object Call(string name, params object[] args)
@@ -86,7 +98,7 @@ namespace Tests
 
         private static string FindRoot()
         {
-            var dir = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var dir = new System.IO.DirectoryInfo(Environment.CurrentDirectory);
             while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "AddIn.slnx"))) dir = dir.Parent;
             return dir.FullName;
         }

@@ -92,8 +92,9 @@ namespace Tests
         [Fact]
         public void AsegurarPropiedades_RefreshesRulesFromTheBackendAndSummarises()
         {
-            using (var s = new Session(new Dictionary<string, string> { ["ApiKey"] = "clave-demo" }, backend: true, open: "Ensamblaje.sldasm"))
+            using (var s = new Session(backend: true, open: "Ensamblaje.sldasm"))
             {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AddIn.SubKey)) key.SetValue("ApiKey", "clave-demo");
                 Assert.True(s.App.ClickCommand("EnsureProperties"));
 
                 var msg = s.App.Messages.Last();

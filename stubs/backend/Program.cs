@@ -103,6 +103,7 @@ namespace Backend
         {
             byte[] bytes = Encoding.UTF8.GetBytes(json.ToString(Formatting.None));
             ctx.Response.StatusCode = status;
+            ctx.Response.KeepAlive = false;
             ctx.Response.ContentType = "application/json";
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
