@@ -2,7 +2,6 @@
 // application and document wrappers, the command group and the attributes the add-in uses, joined
 // to the in-memory host application of Application.cs. Only the members the add-in calls.
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using CadHost;
 using SolidWorks.Interop.sldworks;

@@ -125,7 +125,7 @@ namespace Tests
                 Assert.Equal(new[] { "CIC:1", "Sub:2" }, bom["components"].Select(c => $"{c["part_number"]}:{c["quantity"]}"));
                 var sub = bom["sub_boms"].Single();
                 Assert.Equal("Sub", (string)sub["assembly_part_number"]);
-                Assert.Equal("Pieza:2", $"{sub["components"].Single()["part_number"]}:{sub["components"].Single()["quantity"]}");
+                Assert.Equal("Pieza:2:Pieza", $"{sub["components"].Single()["part_number"]}:{sub["components"].Single()["quantity"]}:{sub["components"].Single()["description"]}");
             }
         }
 
