@@ -61,7 +61,6 @@ namespace CadHost
         public HostCommandManager CommandManager { get; } = new HostCommandManager();
         public List<string> Messages { get; } = new List<string>();
         public string PropertyFolder { get; }
-        public string DrawingTemplate { get; set; } = string.Empty;
 
         public event Action<IModelDoc2> DocumentOpened;
         public event Action<IModelDoc2> DocumentCreated;
@@ -87,10 +86,10 @@ namespace CadHost
         public bool GetUserPreferenceToggle(int userPreferenceToggle) => _toggles.TryGetValue(userPreferenceToggle, out var on) && on;
         public void SetUserPreferenceToggle(int userPreferenceToggle, bool onFlag) => _toggles[userPreferenceToggle] = onFlag;
 
-        public string GetUserPreferenceStringValue(int userPreference)
-        {
-            return userPreference == (int)swUserPreferenceStringValue_e.swDefaultTemplateDrawing ? DrawingTemplate : string.Empty;
-        }
+        /// <summary>
+        /// No templates are installed: every preference path is empty.
+        /// </summary>
+        public string GetUserPreferenceStringValue(int userPreference) => string.Empty;
 
         /// <summary>
         /// Loads a model file once; every component and caller then shares the same document.
@@ -188,7 +187,6 @@ namespace CadHost
         public HostConfiguration ActiveConfiguration { get; private set; }
         public List<string> Features { get; }
         public List<string> Notes { get; } = new List<string>();
-        public bool Dirty { get; private set; }
         public virtual int DocumentType => (int)swDocumentTypes_e.swDocPART;
 
         public HostModel(HostApplication app, string path, ModelFile data)
@@ -215,7 +213,7 @@ namespace CadHost
             return Configurations.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        public void SetSaveFlag() => Dirty = true;
+        public void SetSaveFlag() { }
         public string GetPathName() => _path;
         public string GetTitle() => string.IsNullOrEmpty(_path) ? NewTitle : Path.GetFileName(_path);
 
@@ -408,8 +406,8 @@ namespace CadHost
         private readonly HostModel _model;
         public string Name { get; }
         public HostPropertyManager Properties { get; }
-        public int BOMPartNoOption { get; set; }
-        public string AlternateName { get; set; }
+        public int BOMPartNoOption { get; }
+        public string AlternateName { get; }
 
         public HostConfiguration(HostModel model, ConfigurationFile data)
         {
@@ -437,7 +435,7 @@ namespace CadHost
         private readonly HostAssembly _root;
         public string Name2 { get; }
         public string ReferencedConfiguration { get; }
-        public bool ExcludeFromBOM { get; set; }
+        public bool ExcludeFromBOM { get; }
         public bool Suppressed { get; private set; }
         private readonly bool _envelope;
 
@@ -589,10 +587,10 @@ namespace CadHost
     {
         public int DocumentType { get; }
         public string Name { get; }
-        public List<(string Name, string Title, Action Click)> Commands { get; } = new List<(string, string, Action)>();
+        public List<(string Name, Action Click)> Commands { get; } = new List<(string, Action)>();
 
         public HostCommandTab(int documentType, string name) { DocumentType = documentType; Name = name; }
 
-        public void AddCommand(string name, string title, Action click) => Commands.Add((name, title, click));
+        public void AddCommand(string name, Action click) => Commands.Add((name, click));
     }
 }

@@ -131,15 +131,15 @@ namespace SolidWorks.Interop.sldworks
 
 namespace SolidWorks.Interop.swconst
 {
-    public enum swDocumentTypes_e { swDocNONE = 0, swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
+    public enum swDocumentTypes_e { swDocPART = 1, swDocASSEMBLY = 2, swDocDRAWING = 3 }
 
-    public enum swCustomInfoType_e { swCustomInfoUnknown = 0, swCustomInfoNumber = 3, swCustomInfoDouble = 5, swCustomInfoYesOrNo = 11, swCustomInfoText = 30, swCustomInfoDate = 64 }
+    public enum swCustomInfoType_e { swCustomInfoUnknown = 0, swCustomInfoYesOrNo = 11, swCustomInfoText = 30 }
 
-    public enum swCustomInfoSetResult_e { swCustomInfoSetResult_OK = 0, swCustomInfoSetResult_NotPresent = 1, swCustomInfoSetResult_TypeMismatch = 2 }
+    public enum swCustomInfoSetResult_e { swCustomInfoSetResult_OK = 0, swCustomInfoSetResult_NotPresent = 1 }
 
     public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew = 0, swCustomPropertyDeleteAndAdd = 1, swCustomPropertyReplaceValue = 2 }
 
-    public enum swDwgPaperSizes_e { swDwgPaperA4size = 6, swDwgPaperA3size = 8 }
+    public enum swDwgPaperSizes_e { swDwgPaperA3size = 8 }
 
     public enum swImportModelItemsSource_e { swImportModelItemsFromEntireModel = 0 }
 
@@ -151,7 +151,7 @@ namespace SolidWorks.Interop.swconst
 
     public enum swSaveAsVersion_e { swSaveAsCurrentVersion = 0 }
 
-    public enum swUserPreferenceStringValue_e { swDefaultTemplatePart = 8, swDefaultTemplateAssembly = 9, swDefaultTemplateDrawing = 10 }
+    public enum swUserPreferenceStringValue_e { swDefaultTemplateDrawing = 10 }
 
     public enum swUserPreferenceToggle_e { swDXFDontShowMap = 196 }
 }

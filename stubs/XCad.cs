@@ -23,25 +23,20 @@ namespace Xarial.XCad.Base.Attributes
     [AttributeUsage(AttributeTargets.All)]
     public class IconAttribute : Attribute
     {
-        public Type ResourceType { get; }
-        public string ResourceName { get; }
-        public IconAttribute(Type resourceType, string resourceName) { ResourceType = resourceType; ResourceName = resourceName; }
+        public IconAttribute(Type resourceType, string resourceName) { }
     }
 }
 
 namespace Xarial.XCad.Base.Enums
 {
-    public enum MessageBoxIcon_e { Info, Question, Error, Warning }
+    public enum MessageBoxIcon_e { Info }
 
-    public enum MessageBoxButtons_e { Ok, YesNo, OkCancel, YesNoCancel }
+    public enum MessageBoxButtons_e { Ok }
 }
 
 namespace Xarial.XCad.Documents
 {
-    public interface IXDocument
-    {
-        string Title { get; }
-    }
+    public interface IXDocument { }
 }
 
 namespace Xarial.XCad.SolidWorks.Documents
@@ -54,7 +49,6 @@ namespace Xarial.XCad.SolidWorks.Documents
     public class SwDocument : ISwDocument
     {
         public IModelDoc2 Model { get; }
-        public string Title => Model.GetTitle();
         public SwDocument(IModelDoc2 model) { Model = model; }
     }
 
@@ -114,11 +108,7 @@ namespace Xarial.XCad.SolidWorks.UI.Commands
             foreach (int docType in new[] { 1, 2, 3 })
             {
                 var tab = _host.AddCommandTab(docType, title);
-                foreach (TCmdEnum cmd in Enum.GetValues(typeof(TCmdEnum)))
-                {
-                    var cmdTitle = typeof(TCmdEnum).GetField(cmd.ToString()).GetCustomAttribute<TitleAttribute>()?.Title ?? cmd.ToString();
-                    tab.AddCommand(cmd.ToString(), cmdTitle, () => group.Click(cmd));
-                }
+                foreach (TCmdEnum cmd in Enum.GetValues(typeof(TCmdEnum))) tab.AddCommand(cmd.ToString(), () => group.Click(cmd));
             }
             return group;
         }
