@@ -129,7 +129,7 @@ namespace Cad2OdooAddIn
             string tempFolder = Path.GetTempPath();
             // A GUID in the name keeps concurrent or repeated exports of the same part number from
             // colliding in the shared temp folder.
-            string dxfFilePath = Path.Combine(tempFolder, $"{partNumber}_despliegue_{Guid.NewGuid():N}.dxf");
+            string dxfFilePath = Path.Combine(tempFolder, $"{string.Join("_", partNumber.Split(Path.GetInvalidFileNameChars()))}_despliegue_{Guid.NewGuid():N}.dxf");
             bool originalMap = false;
             bool mapSet = false;
             var doc = modelDoc as IModelDoc2;

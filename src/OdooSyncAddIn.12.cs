@@ -24,7 +24,7 @@ namespace Cad2OdooAddIn
             // A random suffix keeps the temporary name unique, so two exports of the same
             // reference in one run cannot overwrite or delete each other's file.
             string path = Path.Combine(Path.GetTempPath(),
-                $"{partNumber}_{Guid.NewGuid():N}.step");
+                $"{string.Join("_", partNumber.Split(Path.GetInvalidFileNameChars()))}_{Guid.NewGuid():N}.step");
             string prevConfig = string.Empty;
             bool switched = false;
             try
@@ -286,7 +286,7 @@ namespace Cad2OdooAddIn
             string tempDir = Path.GetTempPath();
             // One GUID-based base name is shared by the PDF, DWG and SLDDRW temporaries. The
             // finally block can then delete all three by name.
-            string tempBase = Path.Combine(tempDir, $"{partNumber}_{Guid.NewGuid():N}");
+            string tempBase = Path.Combine(tempDir, $"{string.Join("_", partNumber.Split(Path.GetInvalidFileNameChars()))}_{Guid.NewGuid():N}");
             string tempPdf = tempBase + ".pdf";
             string tempDwg = tempBase + ".dwg";
             string tempDrw = tempBase + ".slddrw";

@@ -202,9 +202,9 @@ namespace Cad2OdooAddIn
 
                     // Add new property as Yes/No
                     int result = 0;
-                    // DeleteAndAdd replaces any leftover entry. A result of 0 or less triggers the
-                    // document-level AddCustomInfo3 fallback.
-                    try { result = cpm.Add3(propertyName, (int)swCustomInfoType_e.swCustomInfoYesOrNo, value, (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd); } catch { }
+                    // DeleteAndAdd replaces any leftover entry. Add3 gives 0 when the property was
+                    // added; any other code triggers the document-level AddCustomInfo3 fallback.
+                    try { result = cpm.Add3(propertyName, (int)swCustomInfoType_e.swCustomInfoYesOrNo, value, (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd) == (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged ? 1 : 0; } catch { }
                     if (result <= 0)
                     {
                         try
@@ -227,7 +227,7 @@ namespace Cad2OdooAddIn
                     int result = 0;
 
                     // Primario con Add3 y valor en blanco ""
-                    try { result = cpm.Add3(propertyName, swCustomInfoText, "", (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew); } catch { }
+                    try { result = cpm.Add3(propertyName, swCustomInfoText, "", (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew) == (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged ? 1 : 0; } catch { }
 
                     // Fallback: Add3 con espacio " "
                     if (result <= 0)
@@ -237,10 +237,10 @@ namespace Cad2OdooAddIn
                             // This fallback adds the property with a single space, then blanks it
                             // with Set2, so it ends up empty like the primary path intended.
                             int spaceRes = cpm.Add3(propertyName, swCustomInfoText, " ", (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd);
-                            if (spaceRes > 0)
+                            if (spaceRes == (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged)
                             {
                                 cpm.Set2(propertyName, "");
-                                result = spaceRes;
+                                result = 1;
                             }
                         }
                         catch { }

@@ -209,6 +209,9 @@ namespace Cad2OdooAddIn
                     configForm.AcceptButton = btnOk;
 
                     configForm.ShowDialog();
+                    lblApiKey.Font.Dispose();
+                    lblBackendUrl.Font.Dispose();
+                    lblStatus.Font.Dispose();
                 }
             }
             catch (Exception ex)

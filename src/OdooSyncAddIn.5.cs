@@ -69,7 +69,7 @@ namespace Cad2OdooAddIn
                     // existing text property of the same name is replaced rather than kept with
                     // its old type.
                     int addErr = cpm.Add3(propertyName, (int)swCustomInfoType_e.swCustomInfoYesOrNo, normalized, (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd);
-                    return addErr > 0;
+                    return addErr == (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged;
                 }
 
                 // A plain Set2 is tried first, and Add3 is used only when Set2 does not return OK.
@@ -80,7 +80,7 @@ namespace Cad2OdooAddIn
                 }
 
                 int addResult = cpm.Add3(propertyName, swCustomInfoText, propertyValue, (int)swCustomPropertyAddOption_e.swCustomPropertyDeleteAndAdd);
-                if (addResult > 0)
+                if (addResult == (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged)
                 {
                     // After a successful add, the value is written again with Set2, and the result
                     // of that call is not checked.

@@ -188,7 +188,7 @@ namespace Cad2OdooAddIn {
                             PartNumber = childPartNum,
                             Description = childDesc,
                             Quantity = 1.0,
-                            TipoAprovisionamiento = "Fabricar",
+                            TipoAprovisionamiento = childTipoAprov,
                             ImageBase64 = null,
                             IsSheetMetal = false,
                             DxfBase64 = null,

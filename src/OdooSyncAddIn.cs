@@ -737,8 +737,8 @@ namespace Cad2OdooAddIn
                     continue;
                 processed.Add(name);
 
-                // A yes_no type gets Sí/No items. Any other type gets two generic items, because
-                // every control in this sheet is written as a List.
+                // A yes_no type gets Sí/No items. Any other type gets a text box, so any value can
+                // be typed.
                 if (propTypes.TryGetValue(name, out var type) && string.Equals(type, "yes_no", StringComparison.OrdinalIgnoreCase))
                 {
                     sb.AppendLine($"    <Control Label=\"{EscapeXml(name)}\" PropName=\"{EscapeXml(name)}\" ApplyTo=\"Global\" Type=\"List\">");
@@ -750,13 +750,7 @@ namespace Cad2OdooAddIn
                 }
                 else
                 {
-                    sb.AppendLine($"    <Control Label=\"{EscapeXml(name)}\" PropName=\"{EscapeXml(name)}\" ApplyTo=\"Global\" Type=\"List\">");
-                    foreach (var opt in new[] { "Opción 1", "Opción 2" })
-                    {
-                        var oVal = EscapeXml(opt);
-                        sb.AppendLine($"      <Item Label=\"{oVal}\" PropValue=\"{oVal}\" />");
-                    }
-                    sb.AppendLine("    </Control>");
+                    sb.AppendLine($"    <Control Label=\"{EscapeXml(name)}\" PropName=\"{EscapeXml(name)}\" ApplyTo=\"Global\" Type=\"TextBox\" />");
                 }
             }
 

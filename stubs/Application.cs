@@ -231,7 +231,7 @@ namespace CadHost
 
         public bool AddCustomInfo3(string configuration, string fieldName, int fieldType, string fieldValue)
         {
-            return get_CustomPropertyManager(configuration)?.Add3(fieldName, fieldType, fieldValue, (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew) > 0;
+            return get_CustomPropertyManager(configuration)?.Add3(fieldName, fieldType, fieldValue, (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew) == (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged;
         }
 
         public string get_CustomInfo2(string configuration, string fieldName)
@@ -528,23 +528,27 @@ namespace CadHost
         public int Delete2(string fieldName) => _props.Remove(Find(fieldName)) ? 0 : 1;
 
         /// <summary>
-        /// Returns 1 when the property was written, 0 when only-if-new found it already there.
+        /// Returns 0 (added or changed) when the property was written; only-if-new on a property
+        /// already there writes nothing and names the mismatch, of type or else of value.
         /// </summary>
         public int Add3(string fieldName, int fieldType, string fieldValue, int overwriteExisting)
         {
             var p = Find(fieldName);
             if (p != null)
             {
-                if (overwriteExisting == (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew) return 0;
+                if (overwriteExisting == (int)swCustomPropertyAddOption_e.swCustomPropertyOnlyIfNew)
+                {
+                    return (int)(p.Type != fieldType ? swCustomInfoAddResult_e.swCustomInfoAddResult_MismatchAgainstExistingType : swCustomInfoAddResult_e.swCustomInfoAddResult_MismatchAgainstExistingValue);
+                }
                 if (overwriteExisting == (int)swCustomPropertyAddOption_e.swCustomPropertyReplaceValue)
                 {
                     p.Value = fieldValue;
-                    return 1;
+                    return (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged;
                 }
                 _props.Remove(p);
             }
             _props.Add(new Property { Name = fieldName, Type = fieldType, Value = fieldValue ?? string.Empty });
-            return 1;
+            return (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged;
         }
 
         public int Set2(string fieldName, string fieldValue)

@@ -135,6 +135,8 @@ namespace SolidWorks.Interop.swconst
 
     public enum swCustomInfoType_e { swCustomInfoUnknown = 0, swCustomInfoYesOrNo = 11, swCustomInfoText = 30 }
 
+    public enum swCustomInfoAddResult_e { swCustomInfoAddResult_AddedOrChanged = 0, swCustomInfoAddResult_MismatchAgainstExistingType = 2, swCustomInfoAddResult_MismatchAgainstExistingValue = 3 }
+
     public enum swCustomInfoSetResult_e { swCustomInfoSetResult_OK = 0, swCustomInfoSetResult_NotPresent = 1 }
 
     public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew = 0, swCustomPropertyDeleteAndAdd = 1, swCustomPropertyReplaceValue = 2 }

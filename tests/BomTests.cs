@@ -117,12 +117,12 @@ namespace Tests
         {
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             File.WriteAllText(Path.Combine(dir, "Ciclo.sldasm"), "{\"properties\":{\"Numero_Parte\":\"CIC\"},\"components\":[{\"file\":\"Ciclo.sldasm\"},{\"file\":\"Sub.sldasm\"},{\"file\":\"Sub.sldasm\"}]}");
-            File.WriteAllText(Path.Combine(dir, "Sub.sldasm"), "{\"components\":[{\"file\":\"Pieza.sldprt\"},{\"file\":\"Pieza.sldprt\"}]}");
+            File.WriteAllText(Path.Combine(dir, "Sub.sldasm"), "{\"properties\":{\"Tipo_Aprovisionamiento\":\"Comprar\"},\"components\":[{\"file\":\"Pieza.sldprt\"},{\"file\":\"Pieza.sldprt\"}]}");
             File.WriteAllText(Path.Combine(dir, "Pieza.sldprt"), "{}");
             using (var s = new Session())
             {
                 var bom = JObject.FromObject(AddIn.Call("ExtractBomFromActiveSolidWorks", s.App, s.App.Load(Path.Combine(dir, "Ciclo.sldasm")), null));
-                Assert.Equal(new[] { "CIC:1", "Sub:2" }, bom["components"].Select(c => $"{c["part_number"]}:{c["quantity"]}"));
+                Assert.Equal(new[] { "CIC:1:Fabricar", "Sub:2:Comprar" }, bom["components"].Select(c => $"{c["part_number"]}:{c["quantity"]}:{c["tipo_aprovisionamiento"]}"));
                 var sub = bom["sub_boms"].Single();
                 Assert.Equal("Sub", (string)sub["assembly_part_number"]);
                 Assert.Equal("Pieza:2:Pieza", $"{sub["components"].Single()["part_number"]}:{sub["components"].Single()["quantity"]}:{sub["components"].Single()["description"]}");

@@ -113,6 +113,7 @@ namespace Tests
             {
                 Ui.Run(() => s.App.ClickCommand("EditProperties"), f => { Ui.Find<Button>(f, "Guardar").PerformClick(); return true; });
                 Assert.Equal("Predeterminado", Get(s.Model("Chapa.sldprt").DocumentProperties, "Configuracion_Corte"));
+                Assert.Contains("Configuración de corte (DXF de chapa): Predeterminado", s.App.Messages.Last());
 
                 s.Open("Eje.sldprt");
                 Ui.Run(() => s.App.ClickCommand("EditProperties"), f => { Ui.Find<Button>(f, "Guardar").PerformClick(); return true; });

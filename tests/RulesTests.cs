@@ -44,7 +44,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PropertyTabLists_TipoFirstAndOnce_OptionsYesNoAndEscapedNames()
+        public void PropertyTabLists_TipoFirstAndOnce_OptionsYesNoTextBoxAndEscapedNames()
         {
             var options = new Dictionary<string, List<string>>
             {
@@ -60,7 +60,7 @@ namespace Tests
             Assert.DoesNotContain("Otro", xml);
             Assert.Contains("<Item Label=\"A&amp;B\" PropValue=\"A&amp;B\" />", xml);
             Assert.Equal(2, Regex.Matches(xml, "PropValue=\"Sí\"").Count);
-            Assert.Contains("PropValue=\"Opción 1\"", xml);
+            Assert.Contains("<Control Label=\"Cota&lt;1&gt;\" PropName=\"Cota&lt;1&gt;\" ApplyTo=\"Global\" Type=\"TextBox\" />", xml);
         }
 
         [Fact]
