@@ -540,11 +540,6 @@ namespace CadHost
                 {
                     return (int)(p.Type != fieldType ? swCustomInfoAddResult_e.swCustomInfoAddResult_MismatchAgainstExistingType : swCustomInfoAddResult_e.swCustomInfoAddResult_MismatchAgainstExistingValue);
                 }
-                if (overwriteExisting == (int)swCustomPropertyAddOption_e.swCustomPropertyReplaceValue)
-                {
-                    p.Value = fieldValue;
-                    return (int)swCustomInfoAddResult_e.swCustomInfoAddResult_AddedOrChanged;
-                }
                 _props.Remove(p);
             }
             _props.Add(new Property { Name = fieldName, Type = fieldType, Value = fieldValue ?? string.Empty });

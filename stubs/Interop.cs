@@ -139,7 +139,7 @@ namespace SolidWorks.Interop.swconst
 
     public enum swCustomInfoSetResult_e { swCustomInfoSetResult_OK = 0, swCustomInfoSetResult_NotPresent = 1 }
 
-    public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew = 0, swCustomPropertyDeleteAndAdd = 1, swCustomPropertyReplaceValue = 2 }
+    public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew = 0, swCustomPropertyDeleteAndAdd = 1 }
 
     public enum swDwgPaperSizes_e { swDwgPaperA3size = 8 }
 
