@@ -22,7 +22,7 @@ namespace Cad2OdooAddIn {
             _stepCache.Clear();
             _drawingCache.Clear();
             _drawingIndex.Clear();
-            if ((int)GetDocumentType(swModel) != (int)swDocumentTypes_e.swDocASSEMBLY) return null;
+            if (GetDocumentType(swModel) != (int)swDocumentTypes_e.swDocASSEMBLY) return null;
 
             string configName = (swModel.GetActiveConfiguration() as IConfiguration)?.Name ?? string.Empty;
             string fileName = System.IO.Path.GetFileNameWithoutExtension(GetSafePath(swModel));
@@ -57,7 +57,7 @@ namespace Cad2OdooAddIn {
             string partNumber = GetComponentPartNumber(comp, swModel, configName, fallbackPartNumber);
             string description = GetComponentDescription(comp, swModel, configName, !string.IsNullOrWhiteSpace(fallbackDesc) ? fallbackDesc : partNumber);
 
-            // Obtener Tipo Aprovisionamiento con logica CS-1: Config -> Model -> Nombre archivo -> Default
+            // Obtener Tipo Aprovisionamiento: Config -> Model -> Nombre archivo -> Default
             string tipoAprov = GetComponentTipoAprovisionamiento(swModel, configName, isAssembly: true);
             if (string.IsNullOrWhiteSpace(tipoAprov)) {
                 tipoAprov = fallbackTipoAprov;
@@ -142,13 +142,12 @@ namespace Cad2OdooAddIn {
 
                 int docType = 0;
                 if (doc != null) {
-                    docType = (int)GetDocumentType(doc);
+                    docType = GetDocumentType(doc);
                 } else if (!string.IsNullOrEmpty(childPath)) {
-                    // With no loaded model, the type is guessed from the file extension. Here 2
-                    // means assembly, 1 means part, and 0 means unknown, which is treated as a
-                    // part unless the component has children.
-                    if (childPath.EndsWith(".sldasm", StringComparison.OrdinalIgnoreCase)) docType = 2;
-                    else if (childPath.EndsWith(".sldprt", StringComparison.OrdinalIgnoreCase)) docType = 1;
+                    // With no loaded model, the type is guessed from the file extension. 0 means
+                    // unknown, which is treated as a part unless the component has children.
+                    if (childPath.EndsWith(".sldasm", StringComparison.OrdinalIgnoreCase)) docType = (int)swDocumentTypes_e.swDocASSEMBLY;
+                    else if (childPath.EndsWith(".sldprt", StringComparison.OrdinalIgnoreCase)) docType = (int)swDocumentTypes_e.swDocPART;
                 }
 
                 // Verificar si tiene hijos independientemente de la extensión/tipo resuelto
@@ -160,7 +159,7 @@ namespace Cad2OdooAddIn {
                                    subChildren is Array arr && arr.Length > 0;
 
                 // Verificar si es Subconjunto (Assembly)
-                if (docType == 2 || hasChildren || childPath.EndsWith(".sldasm", StringComparison.OrdinalIgnoreCase)) {
+                if (docType == (int)swDocumentTypes_e.swDocASSEMBLY || hasChildren || childPath.EndsWith(".sldasm", StringComparison.OrdinalIgnoreCase)) {
                     string childPartNum = GetComponentPartNumber(child, doc, childRefConfig, resolvedChildName);
                     // Si la configuración referenciada difiere del nombre base, mostramos "BASE - Configuracion"
                     if (!string.IsNullOrWhiteSpace(childRefConfig) && !childRefConfig.Equals("Default", StringComparison.OrdinalIgnoreCase) && !childRefConfig.Equals("Predeterminado", StringComparison.OrdinalIgnoreCase)) {
@@ -183,7 +182,7 @@ namespace Cad2OdooAddIn {
                     } else {
                         // Subensamblado/pieza: propiedades personalizadas a nivel de modelo (configuración de la pieza)
                         Dictionary<string, string>? compCustomProps = null;
-                        if (doc != null) { try { compCustomProps = (Dictionary<string, string>?)GetAllModelCustomProperties(doc, childRefConfig); } catch {} }
+                        if (doc != null) { try { compCustomProps = GetAllModelCustomProperties(doc, childRefConfig); } catch {} }
                         uniqueComps[uniqueCompKey] = new ComponentPayload {
                             PartNumber = childPartNum,
                             Description = childDesc,
@@ -254,17 +253,17 @@ namespace Cad2OdooAddIn {
                         if (!partCache.TryGetValue(cacheKey, out var cached)) {
                             // Detectar si es chapa metálica o si tiene configuración de corte guardada
                             try {
-                                bool hasCutConfig = !string.IsNullOrEmpty((string)GetStoredCutConfiguration(doc));
-                                isSheetMetal = (bool)IsSheetMetalPart(doc) || hasCutConfig;
+                                bool hasCutConfig = !string.IsNullOrEmpty(GetStoredCutConfiguration(doc));
+                                isSheetMetal = IsSheetMetalPart(doc) || hasCutConfig;
                                 if (hasCutConfig) {
                                     LogDiagnostic($"DXF[{childPartNum}]: la pieza tiene configuración de corte guardada; se genera el DXF aunque no se detecte como chapa.");
                                 }
                                 
                             if (isSheetMetal) {
-                                string? cutConfigForName = (string?)ResolveCuttingConfiguration(doc, childRefConfig);
+                                string? cutConfigForName = ResolveCuttingConfiguration(doc, childRefConfig);
                                 if (statusCallback != null) statusCallback.Invoke($"Extrayendo desarrollo chapa (DXF): {childPartNum}{(string.IsNullOrEmpty(cutConfigForName) ? "..." : $" [configuración de corte: {cutConfigForName}]...")}");
 
-                                // CS-6: el DXF se cachea por archivo + configuración de corte para no
+                                // El DXF se cachea por archivo + configuración de corte para no
                                 // re-exportarlo en cada pieza equivalente del mismo conjunto.
                                 string dxfCacheKey = (!string.IsNullOrEmpty(childPath) ? childPath : childPartNum) + "::" + cutConfigForName;
                                 // The DXF is keyed by the cutting configuration rather than the
@@ -286,13 +285,13 @@ namespace Cad2OdooAddIn {
                             }
                             } catch {}
 
-                            // CS-9: las piezas traen los valores de sus propiedades a NIVEL MODELO para la
+                            // Las piezas traen los valores de sus propiedades a NIVEL MODELO para la
                             // configuración en uso (las de nivel configuración solo las trae el export de config).
                             try {
-                                customProps = (Dictionary<string, string>?)GetAllModelCustomProperties(doc, childRefConfig);
+                                customProps = GetAllModelCustomProperties(doc, childRefConfig);
                             } catch {}
 
-                            // CS-6.1: STEP se filtra por propiedades del archivo, no por el nombre en el BOM
+                            // STEP se filtra por propiedades del archivo, no por el nombre en el BOM
                             // (víctimas de renombrado manual). Cacheado por archivo + configuración.
                             try {
                                 List<string> stepPropsLog = GetStepProperties();
@@ -307,7 +306,7 @@ namespace Cad2OdooAddIn {
                                     if (statusCallback != null) statusCallback.Invoke($"Exportando STEP: {childPartNum}...");
                                     string stepCacheKey = (!string.IsNullOrEmpty(childPath) ? childPath : childPartNum) + "::" + childRefConfig;
                                     if (!_stepCache.TryGetValue(stepCacheKey, out stepBase64)) {
-                                        stepBase64 = (string?)ExportStepBase64(doc, childPartNum, childRefConfig);
+                                        stepBase64 = ExportStepBase64(doc, childPartNum, childRefConfig);
                                         _stepCache[stepCacheKey] = stepBase64;
                                     }
                                 }
@@ -355,7 +354,7 @@ namespace Cad2OdooAddIn {
                         if (string.IsNullOrWhiteSpace(existingComp.TipoAprovisionamiento) && !string.IsNullOrWhiteSpace(childTipoAprov)) {
                             existingComp.TipoAprovisionamiento = childTipoAprov;
                         }
-                        // CS-9: una misma pieza puede aparecer en varios subensamblados: se conservan los
+                        // Una misma pieza puede aparecer en varios subensamblados: se conservan los
                         // adjuntos más completos encontrados (la 1ª instancia puede no haber tenido config. en uso).
                         if (!existingComp.IsSheetMetal && isSheetMetal) {
                             existingComp.IsSheetMetal = true;
@@ -385,7 +384,7 @@ namespace Cad2OdooAddIn {
                             StepBase64 = stepBase64,
                             StepFilename = stepBase64 != null ? $"{childPartNum}.step" : null,
                             Drawings = drawingsExport,
-                            // CS-9: propiedades personalizadas de la configuración de la pieza en uso
+                            // Propiedades personalizadas de la configuración de la pieza en uso
                             CustomProperties = (customProps != null && customProps.Count > 0) ? customProps : null
                         };
                     }
@@ -398,7 +397,7 @@ namespace Cad2OdooAddIn {
                 visitedAssemblies.Remove(currentAsmId);
             }
 
-            // CS-2.5: plano del ensamblaje (PDF, adjunto product_assembly_pdf_add). La opción PDF
+            // Plano del ensamblaje (PDF, adjunto product_assembly_pdf_add). La opción PDF
             // de la regla controla tanto la pieza como el ensamblaje. Cacheado por archivo.
             string? asmPdfBase64 = null;
             try {

@@ -31,8 +31,7 @@ namespace Cad2OdooAddIn
             {
                 if (!string.IsNullOrWhiteSpace(config))
                 {
-                    var active = doc.GetActiveConfiguration() as Configuration;
-                    prevConfig = (active as IConfiguration)?.Name ?? string.Empty;
+                    prevConfig = (doc.GetActiveConfiguration() as IConfiguration)?.Name ?? string.Empty;
                     // The comparison ignores case, so a configuration that differs from the active
                     // one only in letter case is not reactivated.
                     if (!string.Equals(prevConfig, config,
@@ -324,8 +323,7 @@ namespace Cad2OdooAddIn
                     // dura el export).
                     if (!string.IsNullOrWhiteSpace(config))
                     {
-                        var active = swModel.GetActiveConfiguration() as Configuration;
-                        prevConfig = (active as IConfiguration)?.Name ?? string.Empty;
+                        prevConfig = (swModel.GetActiveConfiguration() as IConfiguration)?.Name ?? string.Empty;
                         if (!string.Equals(prevConfig, config, StringComparison.OrdinalIgnoreCase))
                             switched = swModel.ShowConfiguration2(config);
                     }

@@ -905,9 +905,8 @@ namespace Cad2OdooAddIn
                     if (modelDoc != null)
                     {
                         EnsurePropertiesOnModel(modelDoc);
-                        // 2 is the same value as swDocASSEMBLY; only assemblies also get the
-                        // component walk.
-                        if (modelDoc.GetType() == 2)
+                        // Only assemblies also get the component walk.
+                        if (modelDoc.GetType() == swDocASSEMBLY)
                         {
                             EnsurePropertiesInAssembly(modelDoc);
                         }
@@ -975,8 +974,7 @@ namespace Cad2OdooAddIn
                     if (swModel != null)
                     {
                         EnsurePropertiesOnModel(swModel);
-                        // 2 is the same value as swDocASSEMBLY.
-                        if (swModel.GetType() == 2)
+                        if (swModel.GetType() == swDocASSEMBLY)
                         {
                             EnsurePropertiesInAssembly(swModel);
                         }
@@ -1016,7 +1014,7 @@ namespace Cad2OdooAddIn
             bool isAssembly = false;
             // If the type cannot be read, the model is treated as a part, so assembly_text
             // properties are left off.
-            try { isAssembly = modelDoc.GetType() == 2; } catch { }
+            try { isAssembly = modelDoc.GetType() == swDocASSEMBLY; } catch { }
 
             foreach (var prop in dynamicProps)
             {
