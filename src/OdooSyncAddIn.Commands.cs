@@ -328,8 +328,8 @@ namespace Cad2OdooAddIn
                 // Asegurar propiedades CAD en el documento activo
                 try
                 {
-                    var swApp0 = Application.Sw;
-                    if (swApp0 == null) 
+                    var swApp = Application.Sw;
+                    if (swApp == null) 
                     {
                         Application.ShowMessageBox("Error: No se pudo obtener la instancia COM de SolidWorks.", XAppEnums.MessageBoxIcon_e.Info, XAppEnums.MessageBoxButtons_e.Ok);
                         return;
@@ -337,7 +337,7 @@ namespace Cad2OdooAddIn
                     
                     // `as` binds tighter than `??`, so this is IActiveDoc2 ?? (ActiveDoc as
                     // SwModelDoc). The document framework is tried only when both give null.
-                    SwModelDoc? swModel = swApp0.IActiveDoc2 ?? swApp0.ActiveDoc as SwModelDoc;
+                    SwModelDoc? swModel = swApp.IActiveDoc2 ?? swApp.ActiveDoc as SwModelDoc;
                     if (swModel == null)
                     {
                         var act = Application.Documents.Active;
@@ -495,9 +495,9 @@ namespace Cad2OdooAddIn
                             }
                         }
                     }
-                    catch (Exception regex)
+                    catch (Exception regReadEx)
                     {
-                        LogDiagnostic("Advertencia al leer el registro: " + regex.Message);
+                        LogDiagnostic("Advertencia al leer el registro: " + regReadEx.Message);
                     }
 
                     if (string.IsNullOrWhiteSpace(apiKey))
@@ -517,15 +517,15 @@ namespace Cad2OdooAddIn
                     }
 
                     // Obtener SolidWorks COM
-                    var swApp0 = Application.Sw;
-                    if (swApp0 == null) 
+                    var swApp = Application.Sw;
+                    if (swApp == null) 
                     {
                         Application.ShowMessageBox("Error: No se pudo obtener la instancia COM de SolidWorks.", XAppEnums.MessageBoxIcon_e.Info, XAppEnums.MessageBoxButtons_e.Ok);
                         return;
                     }
                     
                     // Se usa ISldWorks.IActiveDoc2 y, si no devuelve nada, ActiveDoc.
-                    SwModelDoc? swModel = swApp0.IActiveDoc2 ?? swApp0.ActiveDoc as SwModelDoc;
+                    SwModelDoc? swModel = swApp.IActiveDoc2 ?? swApp.ActiveDoc as SwModelDoc;
                     if (swModel == null)
                     {
                         // Ultimo intento: propiedad IXDocument expuesta por el framework (Model)
@@ -627,7 +627,7 @@ namespace Cad2OdooAddIn
                         {
                             // The window handle is found through the process id. Any failure
                             // leaves IntPtr.Zero and falls back to an unowned Show.
-                            int swPid = swApp0.GetProcessID();
+                            int swPid = swApp.GetProcessID();
                             if (swPid > 0)
                             {
                                 swHandle = Process.GetProcessById(swPid).MainWindowHandle;
@@ -673,7 +673,7 @@ namespace Cad2OdooAddIn
                             catch { }
                         };
 
-                        var payload = ExtractBomFromActiveSolidWorks(swApp0, swModel, updateProgress);
+                        var payload = ExtractBomFromActiveSolidWorks(swApp, swModel, updateProgress);
 
                         // A null payload and a payload with zero components are treated the same.
                         // Nothing is sent to the backend in either case.

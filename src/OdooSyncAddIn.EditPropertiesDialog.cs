@@ -107,13 +107,13 @@ namespace Cad2OdooAddIn
 
                     // Read current model (assembly level fallback)
                     var modelExt = swModel.Extension;
-                    CustomPropertyManager xappCpm = null;
+                    CustomPropertyManager docCpm = null;
                     try
                     {
                         // This is the document-level property manager, used for all-configurations
                         // writes, as the fallback target and for the cut configuration. If it
                         // cannot be obtained, the value stays null and those writes are skipped.
-                        xappCpm = modelExt != null ? modelExt.get_CustomPropertyManager("") : null;
+                        docCpm = modelExt != null ? modelExt.get_CustomPropertyManager("") : null;
                     }
                     catch { }
 
@@ -667,7 +667,7 @@ namespace Cad2OdooAddIn
                                 if (applyToAllConfigs)
                                 {
                                     // Guardar en nivel superior (documento)
-                                    if (xappCpm != null) SetOrAddPropertyInManager(xappCpm, pName, newVal);
+                                    if (docCpm != null) SetOrAddPropertyInManager(docCpm, pName, newVal);
 
                                     // Recorrer y guardar en todas las configuraciones
                                     if (configNames != null && modelExt != null)
@@ -702,9 +702,9 @@ namespace Cad2OdooAddIn
                                         }
                                         catch { }
                                     }
-                                    else if (xappCpm != null)
+                                    else if (docCpm != null)
                                     {
-                                        SetOrAddPropertyInManager(xappCpm, pName, newVal);
+                                        SetOrAddPropertyInManager(docCpm, pName, newVal);
                                         savedCount++;
                                     }
                                 }
@@ -719,8 +719,8 @@ namespace Cad2OdooAddIn
                             // the configuration chosen in the combo. The note and the log entry
                             // are produced only when SetOrAddPropertyInManager reports success,
                             // and nothing is written when the choice was not offered.
-                            if (showCutConfigChoice && xappCpm != null && !string.IsNullOrWhiteSpace(targetCfgName) &&
-                                SetOrAddPropertyInManager(xappCpm, PropConfiguracionCorte, targetCfgName))
+                            if (showCutConfigChoice && docCpm != null && !string.IsNullOrWhiteSpace(targetCfgName) &&
+                                SetOrAddPropertyInManager(docCpm, PropConfiguracionCorte, targetCfgName))
                             {
                                 cutConfigNote = "\n\nConfiguración de corte (DXF de chapa): " + targetCfgName;
                                 LogDiagnostic($"Propiedades: {PropConfiguracionCorte} = '{targetCfgName}' guardada en '{docTitle}'.");
